@@ -1,0 +1,17 @@
+// Stand-in for BepInEx's ManualLogSource: writes "[Level  :Name] text" lines to the console.
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error", data);
+        public void LogDebug(object data) => Log("Debug", data);
+        public void LogMessage(object data) => Log("Message", data);
+        void Log(string level, object data) => Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+    }
+}
