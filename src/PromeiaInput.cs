@@ -124,6 +124,7 @@ namespace PromeiaSuit
         void OnDisable()
         {
             if (Source) Source.enabled = false;
+            Step();
         }
     }
 

@@ -64,9 +64,9 @@ namespace PromeiaSuit {
 			if (CloakVisible != visible) { if (initialVisibilitySettled && !ViewOnly && !CopyPose && CloakSpark) CloakSpark.Play(visible); CloakVisible = visible; foreach (Renderer renderer in CloakRenderers) if (renderer) renderer.enabled = visible; }
 			else foreach (Renderer renderer in CloakRenderers) if (renderer && renderer.enabled != visible) renderer.enabled = visible;
 			if (!ViewOnly) { if (!secondaryMotion) secondaryMotion = GetComponent<PromeiaSecondaryMotion>(); if (secondaryMotion) secondaryMotion.SetBreastPhysicsPaused(visible); }
-			// Settles once the first stable state is reached: uncuffed, or cuffed with the cloak
-			// shown.
-			if (!initialVisibilitySettled && (!cuffed || visible)) initialVisibilitySettled = true;
+			// Settles once the first stable state is reached: hands freed by the mask, or cuffed
+			// with the cloak shown (the short idle delay after spawn does not count).
+			if (!initialVisibilitySettled && ((alternateMask & 1) != 0 || visible)) initialVisibilitySettled = true;
 		}
 		public void Evaluate(bool holding, bool interacting, bool emote, bool dead, float dt, bool immediate = false) { Step(PromeiaVisualPolicy.Cuffed(alternateMask, holding, interacting, emote, dead), dt, immediate); }
 		private void Awake() { Rebind(); }
