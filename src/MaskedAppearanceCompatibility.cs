@@ -47,8 +47,6 @@ namespace PromeiaSuit
         private AvatarUpdater updater;
         private SkinnedMeshRenderer stock;
 
-        public GameObject Model => model;
-
         public void Show(MaskedPlayerEnemy enemy, GameObject prefab, string id)
         {
             if (model && character == id) return;

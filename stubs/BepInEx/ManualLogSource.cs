@@ -10,8 +10,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
         void Log(string level, object data) => Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
     }
 }

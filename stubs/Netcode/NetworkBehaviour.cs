@@ -7,8 +7,6 @@ namespace Unity.Netcode
     {
         public ulong OwnerClientId { get; set; }
         public bool IsOwner => Listening(out var m) ? OwnerClientId == m.LocalClientId : OwnerClientId == 0;
-        public bool IsServer => Listening(out var m) && m.IsServer;
-        public bool IsHost => Listening(out var m) && m.IsHost;
 
         static bool Listening(out NetworkManager manager)
         {

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal bool isAssetRoot;
         bool m_Active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -23,7 +22,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf { get => m_Active; internal set => m_Active = value; }
         public bool activeInHierarchy => m_Active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -84,13 +82,6 @@ namespace UnityEngine
             if (!includeInactive && !activeInHierarchy) return;
             foreach (var c in components) if (type.IsInstanceOfType(c)) { list.Add(c); if (first) return; }
             foreach (var child in transform.children) { child.gameObject.Collect(list, type, includeInactive, first); if (first && list.Count > 0) return; }
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
-            return default;
         }
 
         internal void DestroyNow()

@@ -45,7 +45,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object { var all = FindObjectsOfType<T>(); return all.Length > 0 ? all[0] : null; }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = new List<T>();

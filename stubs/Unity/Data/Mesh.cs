@@ -6,12 +6,12 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 }
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
 
     [Serializable]
     public struct BoneWeight : IEquatable<BoneWeight>
@@ -22,8 +22,6 @@ namespace UnityEngine
             && weight0 == o.weight0 && weight1 == o.weight1 && weight2 == o.weight2 && weight3 == o.weight3;
         public override bool Equals(object o) => o is BoneWeight w && Equals(w);
         public override int GetHashCode() => HashCode.Combine(boneIndex0, boneIndex1, boneIndex2, boneIndex3, weight0, weight1, weight2, weight3);
-        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
-        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
     // Getters hand out copies, as Unity does; optional channels read as empty arrays when unset.
@@ -70,7 +68,6 @@ namespace UnityEngine
             if (uvData[channel] != null) uvs.AddRange(uvData[channel]);
         }
         public void SetUVs(int channel, Vector4[] uvs) => uvData[channel] = uvs == null || uvs.Length == 0 ? null : Channel(uvs);
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ToArray());
 
         public int subMeshCount
         {
@@ -103,7 +100,6 @@ namespace UnityEngine
         public int blendShapeCount => shapes.Count;
         public string GetBlendShapeName(int shape) => shapes[shape].Name;
         public int GetBlendShapeIndex(string name) => shapes.FindIndex(s => s.Name == name);
-        public int GetBlendShapeFrameCount(int shape) => shapes[shape].Frames.Count;
         public float GetBlendShapeFrameWeight(int shape, int frame) => shapes[shape].Frames[frame].Weight;
 
         // Each non-null array must hold at least vertexCount entries.

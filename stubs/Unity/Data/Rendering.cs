@@ -88,17 +88,12 @@ namespace UnityEngine
         public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(int id, float value) => values[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => values[id] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => values[id] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int id) => values.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) ? v is Vector4 x ? x : v is Color c ? c : Vector4.zero : Vector4.zero;
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Color GetColor(int id) => GetVector(id);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
     public sealed class Shader : Object
@@ -123,7 +118,7 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -147,18 +142,13 @@ namespace UnityEngine
             // Stored at the format's precision (8 bits per channel for the formats used here).
             for (var i = 0; i < colors.Length; i++) pixels[i] = (Color32)colors[i];
         }
-        public Color GetPixel(int x, int y)
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
         }
     }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0 }
 
     public class Light : Behaviour
     {
@@ -178,14 +168,7 @@ namespace UnityEngine
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
         LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest, LastBone
+        LeftToes, RightToes, LeftEye, RightEye, UpperChest, LastBone
     }
 
     public class Animator : Behaviour
