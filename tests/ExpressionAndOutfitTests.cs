@@ -70,7 +70,7 @@ public class ExpressionAndOutfitTests
         Assert.True(done());
     }
 
-    // Issue 6 job: damage, fear, enemies, pick-ups, emotes, critical health and death drive the face; the corpse keeps it.
+    // Damage, fear, enemies, pick-ups, emotes, critical health and death drive the face; the corpse keeps it.
     [Fact]
     public void ReactionFaceFollowsPlayerEvents()
     {
@@ -104,7 +104,7 @@ public class ExpressionAndOutfitTests
         Shows(corpse, PromeiaExpression.Dead); Assert.Equal(100f, corpse.Weight("blink"));
     }
 
-    // Issue 6 sync: the owner's face reaches a client, a client's record shows on the host, foreign and stale records do not.
+    // Sync: the owner's face reaches a client, a client's record shows on the host, foreign and stale records do not.
     [Fact]
     public void ExpressionsSyncThroughServerWithStoreRules()
     {
@@ -130,7 +130,7 @@ public class ExpressionAndOutfitTests
         Assert.Equal(rev + 1, got.Last(r => r.Player == 0).Rev);
     }
 
-    // Issue 7 job: F6 flips the mask only when the player may act; cuffed pose, cloak and spark; actions and death release it.
+    // F6 flips the mask only when the player may act; cuffed pose, cloak and spark; actions and death release it.
     [Fact]
     public void F6TogglesCuffedPoseAndCloak()
     {
@@ -175,7 +175,7 @@ public class ExpressionAndOutfitTests
         Assert.False(corpse.EffectiveCuffed || corpse.gameObject.Renderer("Cloak").enabled);
     }
 
-    // Issue 7 network: snapshot on join, relay of owner masks only, refusal of a mask for another player, departed owner removed.
+    // Network: snapshot on join, relay of owner masks only, refusal of a mask for another player, departed owner removed.
     [Fact]
     public void OutfitMasksSyncOnlyFromRealOwner()
     {

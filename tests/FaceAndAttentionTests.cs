@@ -30,7 +30,7 @@ public class FaceAndAttentionTests
         Assert.Equal(t.CurrentPitch, Pitch(t.LookForward), .5f);
     }
 
-    [Fact] // Issue 4: a living body blinks, a 0.18 s half-sine up to 100, every 2.5 to 6 s.
+    [Fact] // A living body blinks, a 0.18 s half-sine up to 100, every 2.5 to 6 s.
     public void BodyBlinksAtNaturalIntervals()
     {
         var (_, model, _) = Wear(0);
@@ -50,7 +50,7 @@ public class FaceAndAttentionTests
         for (var i = 1; i < starts.Count; i++) Assert.InRange(starts[i] - starts[i - 1], 2.5f - dt, 6f + dt);
     }
 
-    [Fact] // Issue 4: speech_open = openness x 85, speech_round = openness(1 - openness) x 30, openness = amplitude x VoiceGain; a dead face neither blinks nor speaks.
+    [Fact] // speech_open = openness x 85, speech_round = openness(1 - openness) x 30, openness = amplitude x VoiceGain; a dead face neither blinks nor speaks.
     public void MouthFollowsEachPlayersVoiceAndDeadFaceStaysStill()
     {
         var round = Host.Start(2, "[Face]\nVoiceGain = 10");
@@ -77,7 +77,7 @@ public class FaceAndAttentionTests
         Assert.Equal(0f, local.Weight("speech_open"), .01f);
     }
 
-    [Fact] // Rule under issue 4: voice members are read by name, private and inherited ones too, a double amplitude as float, a missing one as absent.
+    [Fact] // Rule: voice members are read by name, private and inherited ones too, a double amplitude as float, a missing one as absent.
     public void VoiceMembersAreReadByNameAndMissingOnesCloseTheMouth()
     {
         var round = Host.Start(2);
@@ -92,7 +92,7 @@ public class FaceAndAttentionTests
         Assert.Equal(0f, model.Weight("speech_open"), .01f);
     }
 
-    [Fact] // Issue 4: the eyes take up what the head cannot reach, clamped to 30 aside, 20 up and 25 down, and ease back at rate 18 without a target.
+    [Fact] // The eyes take up what the head cannot reach, clamped to 30 aside, 20 up and 25 down, and ease back at rate 18 without a target.
     public void EyesFollowAttentionWithinNaturalRangeAndEaseBack()
     {
         var (round, model, t) = Wear(0);
@@ -116,7 +116,7 @@ public class FaceAndAttentionTests
         Assert.Equal(0f, Pitch(Gaze(model)), .1f);
     }
 
-    [Fact] // Issue 4: Blinking, AudioReactiveMouth and EyeTracking set to false in the .cfg turn each off.
+    [Fact] // Blinking, AudioReactiveMouth and EyeTracking set to false in the .cfg turn each off.
     public void FaceSwitchesInConfigTurnEachOff()
     {
         var (round, model, t) = Wear(1, "[Face]\nBlinking = false\nAudioReactiveMouth = false\nEyeTracking = false");
@@ -132,7 +132,7 @@ public class FaceAndAttentionTests
         Assert.Equal(0f, moved, .01f);
     }
 
-    [Fact] // Issue 5: the head turns to a speaker 3 m aside (not itself; held through a short pause), then a nearer enemy, then a nearer item, eased at rate 8, within yaw 50 and pitch 35 up / 45 down, the neck taking 30%; it eases back at rate 10 when none is left.
+    [Fact] // The head turns to a speaker 3 m aside (not itself; held through a short pause), then a nearer enemy, then a nearer item, eased at rate 8, within yaw 50 and pitch 35 up / 45 down, the neck taking 30%; it eases back at rate 10 when none is left.
     public void HeadFollowsSpeakerThenEnemyThenItem()
     {
         var (round, model, t) = Wear(0);
@@ -175,7 +175,7 @@ public class FaceAndAttentionTests
         Assert.True(Quaternion.Angle(headRest, head.rotation) < .5f);
     }
 
-    [Fact] // Issue 5: HeadTracking = false in the .cfg leaves the head unaimed; an uncontrolled or dead wearer tracks nothing and its aim fades.
+    [Fact] // HeadTracking = false in the .cfg leaves the head unaimed; an uncontrolled or dead wearer tracks nothing and its aim fades.
     public void HeadTrackingOffOrUncontrolledOrDeadTracksNothing()
     {
         var (round, _, t) = Wear(0, "[Face]\nHeadTracking = false");

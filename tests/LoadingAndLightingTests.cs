@@ -20,7 +20,7 @@ public class LoadingAndLightingTests
     static PromeiaBody Worn(bool inside = false) { var round = Host.Start(); round.allPlayerScripts[0].isInsideFactory = inside; return Host.Wear(round.allPlayerScripts[0]); }
     static bool NoResource(string name, ref Stream __result) { if (name != "PromeiaSuit.promeiasuits") return true; __result = null; return false; }
 
-    // Issue 2 job 1: config bound into the .cfg (file values kept/clamped), patches, bundle, primed meshes, suit registered.
+    // Config bound into the .cfg (file values kept/clamped), patches, bundle, primed meshes, suit registered.
     [Fact]
     public void LoadingBindsConfigPatchesLoadsAndRegisters()
     {
@@ -38,7 +38,7 @@ public class LoadingAndLightingTests
         Assert.NotNull(Host.Wear(Host.Round.allPlayerScripts[0]));
     }
 
-    // Issue 2 job 1: without the embedded resource the plug-in logs the error and registers nothing.
+    // Without the embedded resource the plug-in logs the error and registers nothing.
     [Fact]
     public void MissingResourceLogsAndRegistersNothing()
     {
@@ -56,7 +56,7 @@ public class LoadingAndLightingTests
         Assert.Null(Host.Wear(Host.Round.allPlayerScripts[0]));
     }
 
-    // Issue 2 job 2: the Promeia suit takes the type-753 slot, cloned from the unlocked suit with its own colour texture.
+    // The Promeia suit takes the type-753 slot, cloned from the unlocked suit with its own colour texture.
     [Fact]
     public void SuitRackReplacesSlot753WithOwnColouredClone()
     {
@@ -74,7 +74,7 @@ public class LoadingAndLightingTests
         Assert.Equal("Orange suit", template.unlockableName);
     }
 
-    // Issue 2 job 2 rules: no 753 entry appends at the end; no unlocked suit logs the error and the round still starts.
+    // Rules: no 753 entry appends at the end; no unlocked suit logs the error and the round still starts.
     [Fact]
     public void SuitRackAppendsOrLogsWhenNoTemplate()
     {
@@ -96,7 +96,7 @@ public class LoadingAndLightingTests
         Assert.Equal(-1, round.SuitID("Promeia"));
     }
 
-    // Issue 2 job 3: destroying the plug-in removes its patches and clears its caches.
+    // Destroying the plug-in removes its patches and clears its caches.
     [Fact]
     public void UnloadingRemovesPatchesAndCaches()
     {
@@ -112,7 +112,7 @@ public class LoadingAndLightingTests
         Assert.Equal(-1, round.SuitID("Promeia"));
     }
 
-    // Issue 8 job 1: the inside context reaches the body, its shadow copy and the converted view.
+    // The inside context reaches the body, its shadow copy and the converted view.
     [Fact]
     public void AdaptiveLightingFollowsSourceBody()
     {
@@ -131,7 +131,7 @@ public class LoadingAndLightingTests
         }
     }
 
-    // Issue 8 job 2: the lantern feeds position (w = clamped range) and colour to every receiver slot, black when off; the view follows.
+    // The lantern feeds position (w = clamped range) and colour to every receiver slot, black when off; the view follows.
     [Fact]
     public void LanternFeedsReceiversAndViewFollows()
     {
@@ -156,7 +156,7 @@ public class LoadingAndLightingTests
         Assert.All(lantern.Receivers, r => Near(Color.black, Block(r, 0).GetVector("_PromeiaLanternLightColor")));
     }
 
-    // Issue 8 job 2: the toon frame writes the gaze frame's forward, following the player's turn.
+    // The toon frame writes the gaze frame's forward, following the player's turn.
     [Fact]
     public void ToonFrameWritesGazeForward()
     {
@@ -168,7 +168,7 @@ public class LoadingAndLightingTests
         Near(forward, Block(body.Model().Renderer("Body")).GetVector("_GflFaceForward"));
     }
 
-    // Issue 8 job 2: the ink outline mirrors visibility, layer, mesh and blend-shape weights (copied only while seen).
+    // The ink outline mirrors visibility, layer, mesh and blend-shape weights (copied only while seen).
     [Fact]
     public void InkOutlineMirrorsSource()
     {
@@ -192,7 +192,7 @@ public class LoadingAndLightingTests
         Assert.False(ink.enabled);
     }
 
-    // Issue 8 job 3: the clock stays neutral while the clock bit is clear; SetMinutes turns the hands to the time.
+    // The clock stays neutral while the clock bit is clear; SetMinutes turns the hands to the time.
     [Fact]
     public void ClockNeutralUntilSetMinutes()
     {
