@@ -49,12 +49,6 @@ namespace PromeiaSuit {
 			if (!manager || !manager.IsServer) return;
 			foreach (ulong existing in manager.ConnectedClientsIds) if (existing != client && existing != NetworkManager.ServerClientId) Send(OwnerRemoved, new PromeiaExpressionRecord { Owner = client }, existing);
 		}
-		private static PlayerControllerB Player(ulong id) {
-			StartOfRound round = StartOfRound.Instance;
-			if (!round || round.allPlayerScripts == null) return null;
-			foreach (PlayerControllerB player in round.allPlayerScripts) if (player && player.playerClientId == id) return player;
-			return null;
-		}
 
 		private static void Receive(ulong sender, FastBufferReader reader) {
 			if (!manager || !reader.TryBeginRead(PacketBytes)) return;
@@ -79,12 +73,12 @@ namespace PromeiaSuit {
 			PromeiaExpressionRecord record = new PromeiaExpressionRecord { PlayerId = player, Owner = owner, Character = character, Expression = (PromeiaExpression)expression, Revision = revision };
 			double now = Time.unscaledTime;
 			if (manager.IsServer) {
-				PlayerControllerB body = Player(player);
+				PlayerControllerB body = PromeiaOutfitNetwork.Player(player);
 				if (body && store.Accept(sender, body.OwnerClientId, record, now)) Broadcast(record);
 				return;
 			}
 			if (sender != NetworkManager.ServerClientId) return;
-			PlayerControllerB local = Player(player);
+			PlayerControllerB local = PromeiaOutfitNetwork.Player(player);
 			if (local) store.Accept(local.OwnerClientId, local.OwnerClientId, record, now);
 		}
 

@@ -55,7 +55,7 @@ namespace PromeiaSuit {
 			// because it shares the server's store.
 			foreach (ulong existing in manager.ConnectedClientsIds) if (existing != client && existing != NetworkManager.ServerClientId) Send(OwnerRemoved, new PromeiaOutfitRecord { Owner = client }, existing);
 		}
-		private static PlayerControllerB Player(ulong id) {
+		internal static PlayerControllerB Player(ulong id) {
 			StartOfRound round = StartOfRound.Instance;
 			if (!round || round.allPlayerScripts == null) return null;
 			foreach (PlayerControllerB player in round.allPlayerScripts) if (player && player.playerClientId == id) return player;
