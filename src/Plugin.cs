@@ -205,20 +205,20 @@ namespace PromeiaSuit
                     faces[i].SetBlendShapeWeight(indices[i][slot], value);
         }
 
-        private void ResolveVoice()
+        internal static object ResolveVoice(PlayerControllerB player)
         {
             // The voice state is looked up by member name through several fallbacks, and this is
             // retried once a second from LateUpdate.
-            voice = Read(Player, "voicePlayerState")
-                ?? Read(Read(Player, "currentVoiceChatIngameSettings"), "_playerState");
-            if (voice != null) return;
+            var voice = Read(player, "voicePlayerState")
+                ?? Read(Read(player, "currentVoiceChatIngameSettings"), "_playerState");
+            if (voice != null) return voice;
             var module = Read(StartOfRound.Instance, "voiceChatModule");
-            if (module == null) return;
-            var name = (Player.IsOwner ? Read(module, "LocalPlayerName") : Read(Player, "voicePlayerName")) as string;
-            if (string.IsNullOrEmpty(name)) return;
+            if (module == null) return null;
+            var name = (player.IsOwner ? Read(module, "LocalPlayerName") : Read(player, "voicePlayerName")) as string;
+            if (string.IsNullOrEmpty(name)) return null;
             // Any failure in the lookup leaves voice null, so the mouth stays closed.
-            try { voice = PromeiaRuntimeMembers.CallString(module, "FindPlayer", name); }
-            catch { voice = null; }
+            try { return PromeiaRuntimeMembers.CallString(module, "FindPlayer", name); }
+            catch { return null; }
         }
 
         private void LateUpdate()
@@ -230,7 +230,7 @@ namespace PromeiaSuit
                 if (Time.unscaledTime >= nextResolve)
                 {
                     nextResolve = Time.unscaledTime + 1f;
-                    ResolveVoice();
+                    voice = ResolveVoice(Player);
                 }
                 if (PromeiaRuntimeMembers.TryRead<bool>(voice, "IsSpeaking", out var speaking) && speaking
                     && PromeiaRuntimeMembers.TryRead<float>(voice, "Amplitude", out var amplitude)

@@ -19,26 +19,11 @@ namespace PromeiaSuit
             if (time - entry.Resolved >= 1f || time < entry.Resolved)
             {
                 entry.Resolved = time;
-                entry.Voice = Resolve(player);
+                entry.Voice = PromeiaFace.ResolveVoice(player);
             }
             if (PromeiaRuntimeMembers.TryRead<bool>(entry.Voice, "IsSpeaking", out var speaking) && speaking)
                 entry.Spoke = time;
             return time >= entry.Spoke && time - entry.Spoke < Plugin.SpeechPauseHold.Value;
-        }
-
-        // The same fallbacks as PromeiaFace.ResolveVoice: the player's own voice state, then the
-        // voice module's player found by name.
-        private static object Resolve(PlayerControllerB player)
-        {
-            var voice = PromeiaRuntimeMembers.Read(player, "voicePlayerState")
-                ?? PromeiaRuntimeMembers.Read(PromeiaRuntimeMembers.Read(player, "currentVoiceChatIngameSettings"), "_playerState");
-            if (voice != null) return voice;
-            var module = PromeiaRuntimeMembers.Read(StartOfRound.Instance, "voiceChatModule");
-            if (module == null) return null;
-            var name = (player.IsOwner ? PromeiaRuntimeMembers.Read(module, "LocalPlayerName") : PromeiaRuntimeMembers.Read(player, "voicePlayerName")) as string;
-            if (string.IsNullOrEmpty(name)) return null;
-            try { return PromeiaRuntimeMembers.CallString(module, "FindPlayer", name); }
-            catch { return null; }
         }
 
         public static void Clear() { players.Clear(); }
