@@ -34,8 +34,9 @@ public sealed class PromeiaCuffedPose : MonoBehaviour
         blend = immediate ? 1f : Mathf.MoveTowards(blend, 1f, Mathf.Max(0f, dt) * 6f);
         foreach (Arm arm in Arms)
         {
-            if (!arm.Upper || !arm.Lower || !arm.Hand || !arm.Target || !arm.Hint) continue;
+            if (!arm.Upper || !arm.Lower || !arm.Hand) continue;
             arm.UpperBefore = arm.Upper.localRotation; arm.LowerBefore = arm.Lower.localRotation; arm.HandBefore = arm.Hand.localRotation;
+            if (!arm.Target || !arm.Hint) continue;
             Quaternion uB = arm.Upper.rotation, lB = arm.Lower.rotation, hB = arm.Hand.rotation;
             Vector3 a = arm.Upper.position; float l1 = Vector3.Distance(a, arm.Lower.position), l2 = Vector3.Distance(arm.Lower.position, arm.Hand.position);
             // Reach is clamped just inside |l1-l2| and l1+l2 so the two-bone triangle always

@@ -262,11 +262,13 @@ public static class PromeiaFirstPersonMesh
         StripSimulation(model);
         var outfit = model.GetComponent<PromeiaOutfitState>();
         if (outfit) outfit.ConfigureFirstPersonView();
-        var pose = model.GetComponent<PromeiaViewModelPose>() ?? model.AddComponent<PromeiaViewModelPose>();
+        var pose = model.GetComponent<PromeiaViewModelPose>();
+        if (!pose) pose = model.AddComponent<PromeiaViewModelPose>();
         pose.SourceGrants = sourceGrants;
         pose.Initialize();
-        model.GetComponent<PromeiaAdaptiveLighting>()?.Rebind();
-        model.GetComponent<PromeiaOutfitState>()?.Rebind();
+        var lighting = model.GetComponent<PromeiaAdaptiveLighting>();
+        if (lighting) lighting.Rebind();
+        if (outfit) outfit.Rebind();
         return model;
     }
 

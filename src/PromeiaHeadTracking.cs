@@ -58,8 +58,8 @@ namespace PromeiaSuit
             // looks forward.
             var frame = all.FirstOrDefault(t => t.name == "PromeiaGazeFrame");
             // Fixed offset from the head bone to the gaze axis, so LookForward follows the head.
-            // Without a PromeiaGazeFrame the gaze axis is the head's pose at Initialize time.
-            headToLook = Quaternion.Inverse(head.rotation) * (frame ? frame.rotation : Quaternion.identity);
+            // Without a PromeiaGazeFrame the gaze axis is the model's forward at Initialize time.
+            headToLook = Quaternion.Inverse(head.rotation) * (frame ? frame.rotation : transform.rotation);
             neutralNeck = neckBase = neck.localRotation;
             neutralHead = headBase = head.localRotation;
         }

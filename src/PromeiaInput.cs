@@ -57,7 +57,7 @@ namespace PromeiaSuit
         {
             get
             {
-                if (SourceState) return SourceState.LightColor;
+                if (SourceState) return SourceState.enabled && SourceState.gameObject.activeInHierarchy ? SourceState.LightColor : Color.black;
                 if (!Source) return Color.black;
                 // Intensity is clamped to 0 through 1, so an overbright light cannot push the
                 // colour past its linear value.

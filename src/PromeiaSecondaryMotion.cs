@@ -250,9 +250,9 @@ namespace PromeiaSuit
                     }
                 for (int i = 0; i < chain.Length; i++)
                 {
-                    // The cone is shrunk by 0.01 degrees so a pose exactly at the limit still
+                    // The cone is widened by 0.01 degrees so a pose exactly at the limit still
                     // passes ChainValid after float round-off.
-                    pose.coneCosines[i] = Mathf.Cos(Mathf.Max(0f, chain[i].maxChainAngle - 0.01f) * Mathf.Deg2Rad);
+                    pose.coneCosines[i] = Mathf.Cos(Mathf.Max(0f, chain[i].maxChainAngle + 0.01f) * Mathf.Deg2Rad);
                     chain[i].usesEffectiveAnchor = sourceRooted;
                 }
                 hasEffectiveAnchorChains |= sourceRooted;

@@ -130,7 +130,7 @@ public class ExpressionAndOutfitTests
         Assert.Equal(rev + 1, got.Last(r => r.Player == 0).Rev);
     }
 
-    // F6 flips the mask only when the player may act; cuffed pose, cloak and spark; actions and death release it.
+    // F6 flips the mask only when the player may act; cuffed pose (an arm without a target keeps its own), cloak and spark; actions and death release it.
     [Fact]
     public void F6TogglesCuffedPoseAndCloak()
     {
@@ -142,6 +142,8 @@ public class ExpressionAndOutfitTests
         var cloak = model.Renderer("Cloak");
         var flash = model.Renderer("Promeia White Flash Overlay");
         var hands = body.View().Renderer("Body");
+        var free = pose.Arms[0];
+        free.Target = null;
         for (var i = 0; i < 20; i++) { Host.Step(); Assert.Equal(pose.Blend > .98f, cloak.enabled); Assert.False(flash.enabled); }
         Assert.True(state.EffectiveCuffed && cloak.enabled);
         Assert.False(hands.enabled);
@@ -150,6 +152,7 @@ public class ExpressionAndOutfitTests
         Assert.False(state.EffectiveCuffed || cloak.enabled);
         Assert.True(flash.enabled && hands.enabled);
         Host.Step(20); Assert.False(flash.enabled);
+        var uncuffed = free.Upper.localRotation;
         foreach (var block in new Action<bool>[] { b => p.isTypingChat = b, b => p.inTerminalMenu = b, b => p.quickMenuManager.isMenuOpen = b })
         {
             block(true); Keyboard.Press("f6"); Host.Step(); block(false);
@@ -158,6 +161,9 @@ public class ExpressionAndOutfitTests
         Keyboard.Press("f6");
         Until(() => cloak.enabled);
         Assert.True(flash.enabled && pose.Blend > .98f);
+        pose.enabled = false;
+        Assert.True(Quaternion.Angle(uncuffed, free.Upper.localRotation) < .1f);
+        pose.enabled = true;
         Assert.Equal(0, state.AlternateMask);
         p.BeginGrabObject();
         Assert.Equal(0f, pose.Blend);

@@ -173,6 +173,11 @@ public class FaceAndAttentionTests
         Assert.Equal(aimed * Mathf.Exp(-10f * Dt), t.LastCorrectionAngle, .5f);
         Host.Step(45, Dt);
         Assert.True(Quaternion.Angle(headRest, head.rotation) < .5f);
+        // Without a gaze frame the gaze axis is the forward of the model, here turned aside.
+        round.allPlayerScripts[0].transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+        Host.Step(1, Dt);
+        model.Find("PromeiaGazeFrame").name = "Frame";
+        Assert.True(Vector3.Angle(model.transform.forward, Object.Instantiate(model).GetComponent<PromeiaHeadTracking>().LookForward) < .5f);
     }
 
     [Fact] // HeadTracking = false in the .cfg leaves the head unaimed; an uncontrolled or dead wearer tracks nothing and its aim fades.

@@ -154,6 +154,7 @@ public class LoadingAndLightingTests
         lantern.enabled = false;
         Host.Step();
         Assert.All(lantern.Receivers, r => Near(Color.black, Block(r, 0).GetVector("_PromeiaLanternLightColor")));
+        Near(Color.black, Block(view, 0).GetVector("_PromeiaLanternLightColor"));
     }
 
     // The toon frame writes the gaze frame's forward, following the player's turn.
