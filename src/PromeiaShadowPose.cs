@@ -1,111 +1,101 @@
+using System.Collections.Generic;
 using UnityEngine;
 
-namespace PromeiaSuit;
-
-/// <summary>
-/// Moves the suit vertically so its lowest sole meets the stock player's lowest foot reference.
-/// </summary>
-public class PromeiaFootAlignment : MonoBehaviour
+namespace PromeiaSuit
 {
-    public float LastCorrection { get; private set; }
-    private Transform hip, leftSole, rightSole, playerLeft, playerRight;
-    private Vector3 leftReference, rightReference;
-    private SkinnedMeshRenderer source;
-    private bool ready;
-
-    public void Align(SkinnedMeshRenderer player)
+    /// <summary>
+    /// Runs after the default-order scripts so the copied pose is the last word for this frame.
+    /// </summary>
+    [DefaultExecutionOrder(500)]
+    public class PromeiaShadowPose : MonoBehaviour
     {
-        if (!player) return;
-        // Bones are looked up again whenever the player renderer changes; until every bone is
-        // found nothing is moved.
-        if (!ready || source != player)
+        private Transform[] sourceBones;
+        private Transform[] targetBones;
+        private SkinnedMeshRenderer[] sourceFaces;
+        private SkinnedMeshRenderer[] targetFaces;
+        private int[] shapeCounts;
+
+        public int CopiedBones => sourceBones == null ? 0 : sourceBones.Length;
+
+        public void Initialize(GameObject source)
         {
-            source = player;
-            var animator = GetComponent<Animator>();
-            if (!animator || !animator.isHuman) return;
-            hip = animator.GetBoneTransform(HumanBodyBones.Hips);
-            var local = GetComponentsInChildren<Transform>(true);
-            leftSole = System.Linq.Enumerable.FirstOrDefault(local, t => t.name == "PromeiaSole.L");
-            rightSole = System.Linq.Enumerable.FirstOrDefault(local, t => t.name == "PromeiaSole.R");
-            var leftReferenceBone = System.Linq.Enumerable.FirstOrDefault(local, t => t.name == "EmployeeSoleReference.L");
-            var rightReferenceBone = System.Linq.Enumerable.FirstOrDefault(local, t => t.name == "EmployeeSoleReference.R");
-            playerLeft = System.Linq.Enumerable.FirstOrDefault(player.bones, t => t.name == "foot.L");
-            playerRight = System.Linq.Enumerable.FirstOrDefault(player.bones, t => t.name == "foot.R");
-            ready = hip && leftSole && rightSole && leftReferenceBone && rightReferenceBone && playerLeft && playerRight;
-            if (!ready) return;
-            // Reference offsets are stored in foot-local space and placed on the player's feet
-            // each call.
-            leftReference = leftReferenceBone.localPosition;
-            rightReference = rightReferenceBone.localPosition;
-        }
-        // Lower of the two feet is used so a raised step does not lift the whole body; e.g. player
-        // 0.02 and avatar -0.05 give a correction of 0.07 upward.
-        var playerHeight = Mathf.Min(playerLeft.TransformPoint(leftReference).y, playerRight.TransformPoint(rightReference).y);
-        var avatarHeight = Mathf.Min(leftSole.position.y, rightSole.position.y);
-        LastCorrection = playerHeight - avatarHeight;
-        if (float.IsNaN(LastCorrection) || float.IsInfinity(LastCorrection)) return;
-        // Shift the entire suit, because asset shoes, glue, soles and simplified legs must move together.
-        hip.position += Vector3.up * LastCorrection;
-    }
-}
+            GetComponent<PromeiaAdaptiveLighting>()?.InheritContext(source.GetComponent<PromeiaAdaptiveLighting>());
+            // Bones are matched by name; with duplicate names only the first one found under this
+            // model is used.
+            var local = new Dictionary<string, Transform>();
+            foreach (var transform in GetComponentsInChildren<Transform>(true))
+                if (!local.ContainsKey(transform.name)) local.Add(transform.name, transform);
 
-/// <summary>
-/// Aims the suit's upper and lower arms along the stock player's arm segments while keeping the
-/// suit's hand rotation.
-/// </summary>
-public class PromeiaHandAlignment : MonoBehaviour
-{
-    private Arm[] arms;
-    private SkinnedMeshRenderer source;
+            var sourceList = new List<Transform>();
+            var targetList = new List<Transform>();
+            var seen = new HashSet<Transform>();
+            foreach (var renderer in source.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                foreach (var deform in renderer.bones)
+                    for (var bone = deform;
+                        bone && bone != source.transform;
+                        bone = bone.parent)
+                    {
+                        // A bone already visited means its ancestors were handled as well, so the
+                        // walk stops there.
+                        if (!seen.Add(bone)) break;
+                        // Source bones with no same-named local bone are skipped, but the walk
+                        // still continues to their parents.
+                        if (!local.TryGetValue(bone.name, out var target)) continue;
+                        sourceList.Add(bone);
+                        targetList.Add(target);
+                    }
+            sourceBones = sourceList.ToArray();
+            targetBones = targetList.ToArray();
 
-    private class Arm
-    {
-        public Transform Upper, Lower, Hand, PlayerUpper, PlayerLower, PlayerHand;
-    }
+            var renderers = new Dictionary<string, SkinnedMeshRenderer>();
+            foreach (var renderer in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                renderers[renderer.name] = renderer;
 
-    public void Align(SkinnedMeshRenderer player)
-    {
-        if (!player) return;
-        if (arms == null || source != player)
-        {
-            var animator = GetComponent<Animator>();
-            // Without a humanoid avatar, arms stays null and lookup is retried on the next call.
-            if (!animator || !animator.isHuman) return;
-            source = player;
-            arms = new Arm[2];
-            for (var side = 0; side < 2; side++)
+            var sourceFaceList = new List<SkinnedMeshRenderer>();
+            var targetFaceList = new List<SkinnedMeshRenderer>();
+            foreach (var renderer in source
+                .GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                var left = side == 0;
-                var suffix = left ? "L" : "R";
-                arms[side] = new Arm
-                {
-                    Upper = animator.GetBoneTransform(left ? HumanBodyBones.LeftUpperArm : HumanBodyBones.RightUpperArm),
-                    Lower = animator.GetBoneTransform(left ? HumanBodyBones.LeftLowerArm : HumanBodyBones.RightLowerArm),
-                    Hand = animator.GetBoneTransform(left ? HumanBodyBones.LeftHand : HumanBodyBones.RightHand),
-                    PlayerUpper = System.Linq.Enumerable.FirstOrDefault(player.bones, t => t.name == "arm." + suffix + "_upper"),
-                    PlayerLower = System.Linq.Enumerable.FirstOrDefault(player.bones, t => t.name == "arm." + suffix + "_lower"),
-                    PlayerHand = System.Linq.Enumerable.FirstOrDefault(player.bones, t => t.name == "hand." + suffix)
-                };
+                // Face weights are only copied between renderers that share one mesh, so blend
+                // shape indices line up one-to-one.
+                if (!renderer.sharedMesh || PromeiaInkOutline.IsInk(renderer)
+                    || !renderers.TryGetValue(renderer.name, out var target)
+                    || target.sharedMesh != renderer.sharedMesh) continue;
+                sourceFaceList.Add(renderer);
+                targetFaceList.Add(target);
             }
+            sourceFaces = sourceFaceList.ToArray();
+            targetFaces = targetFaceList.ToArray();
+            // Shape counts are cached here, so a mesh swapped later keeps the count read at setup.
+            shapeCounts = new int[sourceFaces.Length];
+            for (var i = 0; i < shapeCounts.Length; i++)
+                shapeCounts[i] = sourceFaces[i].sharedMesh.blendShapeCount;
+            Step();
         }
-        foreach (var arm in arms)
-        {
-            // Arms with any missing bone are skipped each frame.
-            if (!(arm.Upper && arm.Lower && arm.Hand && arm.PlayerUpper && arm.PlayerLower && arm.PlayerHand)) continue;
-            var savedHandRotation = arm.Hand.rotation;
-            // Upper arm is aimed before forearm, because turning the upper arm moves the forearm
-            // and hand it carries.
-            Aim(arm.Upper, arm.Lower, arm.PlayerLower.position - arm.PlayerUpper.position);
-            Aim(arm.Lower, arm.Hand, arm.PlayerHand.position - arm.PlayerLower.position);
-            arm.Hand.rotation = savedHandRotation;
-        }
-    }
 
-    private static void Aim(Transform joint, Transform end, Vector3 direction)
-    {
-        var current = end.position - joint.position;
-        // Near-zero segments give no usable direction, so the joint is left as it is.
-        if (current.sqrMagnitude <= 0.00000001f || direction.sqrMagnitude <= 0.00000001f) return;
-        joint.rotation = Quaternion.FromToRotation(current, direction) * joint.rotation;
+        public void Step()
+        {
+            if (sourceBones == null) return;
+            for (var i = 0; i < sourceBones.Length; i++)
+                if (sourceBones[i] && targetBones[i])
+                {
+                    targetBones[i].localPosition = sourceBones[i].localPosition;
+                    targetBones[i].localRotation = sourceBones[i].localRotation;
+                }
+            if (sourceFaces == null) return;
+            for (var i = 0; i < sourceFaces.Length; i++)
+                if (sourceFaces[i] && targetFaces[i])
+                    for (var shape = 0; shape < shapeCounts[i]; shape++)
+                    {
+                        var weight = sourceFaces[i].GetBlendShapeWeight(shape);
+                        // Writes only changed weights to avoid needless renderer updates each
+                        // frame.
+                        if (targetFaces[i].GetBlendShapeWeight(shape) != weight)
+                            targetFaces[i].SetBlendShapeWeight(shape, weight);
+                    }
+        }
+
+        private void LateUpdate() { Step(); }
+        private void OnEnable() { Step(); }
     }
 }
