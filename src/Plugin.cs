@@ -50,12 +50,10 @@ namespace PromeiaSuit
             VoiceGain = Config.Bind("Face", "VoiceGain", 18f,
                 new ConfigDescription("Voice amplitude multiplier.",
                     new AcceptableValueRange<float>(1f, 60f)));
-            TalkingPlayersRange = Config.Bind("Attention", "TalkingPlayersRange",
-                8f, (ConfigDescription)null);
-            EnemiesRange = Config.Bind("Attention", "EnemiesRange", 6f, (ConfigDescription)null);
-            ItemsRange = Config.Bind("Attention", "ItemsRange", 3f, (ConfigDescription)null);
-            SpeechPauseHold = Config.Bind("Attention", "SpeechPauseHold", 1.2f,
-                (ConfigDescription)null);
+            TalkingPlayersRange = Config.Bind("Attention", "TalkingPlayersRange", 8f);
+            EnemiesRange = Config.Bind("Attention", "EnemiesRange", 6f);
+            ItemsRange = Config.Bind("Attention", "ItemsRange", 3f);
+            SpeechPauseHold = Config.Bind("Attention", "SpeechPauseHold", 1.2f);
             PromeiaOutfitControl.Configure(Config);
             harmony = new Harmony("GarneNex.ZZZ.Promeia");
             MaskedAppearanceCompatibility.Install(harmony);
