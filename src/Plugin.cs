@@ -171,8 +171,8 @@ namespace PromeiaSuit
         private float nextBlink, nextResolve;
         private object voice;
 
-        internal static object Read(object o, string n) =>
-            PromeiaRuntimeMembers.Read(o, n);
+        internal static object Read(object instance, string name) =>
+            PromeiaRuntimeMembers.Read(instance, name);
 
         private void Start()
         {
@@ -272,10 +272,10 @@ namespace PromeiaSuit
                     targetY = target.y;
                 }
             }
-            var open = NaturalEyeMath.Smooth(new Vector2(x, y),
+            var smoothed = NaturalEyeMath.Smooth(new Vector2(x, y),
                 new Vector2(targetX, targetY), Time.deltaTime);
-            x = open.x;
-            y = open.y;
+            x = smoothed.x;
+            y = smoothed.y;
             var reference = tracking && tracking.Ready
                 ? Quaternion.LookRotation(tracking.LookForward,
                     tracking.LookUp)

@@ -17,19 +17,19 @@ namespace PromeiaSuit
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
         // A destroyed Unity object reads as null, like a missing one.
-        private static bool Absent(object o) => o == null || o is UnityEngine.Object u && !u;
+        private static bool Absent(object instance) => instance == null || instance is UnityEngine.Object unityObject && !unityObject;
 
-        public static object Read(object o, string name)
+        public static object Read(object instance, string name)
         {
-            if (Absent(o)) return null;
-            var key = (o.GetType(), name);
+            if (Absent(instance)) return null;
+            var key = (instance.GetType(), name);
             if (!members.TryGetValue(key, out var member))
                 // Fields first, then properties; both search base types and non-public members.
                 members[key] = member = (MemberInfo)AccessTools.Field(key.Item1, name) ?? AccessTools.Property(key.Item1, name);
             switch (member)
             {
-                case FieldInfo field: return field.GetValue(o);
-                case PropertyInfo property: return property.GetValue(o);
+                case FieldInfo field: return field.GetValue(instance);
+                case PropertyInfo property: return property.GetValue(instance);
                 default: return null;
             }
         }
@@ -38,10 +38,10 @@ namespace PromeiaSuit
         /// True when the member exists and its value is a T or converts to one, e.g. a double
         /// amplitude read as float.
         /// </summary>
-        public static bool TryRead<T>(object o, string name, out T value)
+        public static bool TryRead<T>(object instance, string name, out T value)
         {
             value = default(T);
-            var raw = Read(o, name);
+            var raw = Read(instance, name);
             if (raw is T typed) { value = typed; return true; }
             if (!(raw is IConvertible) || !typeof(IConvertible).IsAssignableFrom(typeof(T))) return false;
             try { value = (T)Convert.ChangeType(raw, typeof(T), CultureInfo.InvariantCulture); return true; }
@@ -52,13 +52,13 @@ namespace PromeiaSuit
         /// Invokes an instance method taking one string; null when the object or method is absent.
         /// Exceptions thrown by the method reach the caller wrapped in TargetInvocationException.
         /// </summary>
-        public static object CallString(object o, string method, string argument)
+        public static object CallString(object instance, string method, string argument)
         {
-            if (Absent(o)) return null;
-            var key = (o.GetType(), method);
+            if (Absent(instance)) return null;
+            var key = (instance.GetType(), method);
             if (!methods.TryGetValue(key, out var info))
                 methods[key] = info = AccessTools.Method(key.Item1, method, new[] { typeof(string) });
-            return info?.Invoke(o, new object[] { argument });
+            return info?.Invoke(instance, new object[] { argument });
         }
 
         public static void Clear() { members.Clear(); methods.Clear(); }
