@@ -39,35 +39,35 @@ namespace PromeiaSuit
             foreach (var pair in pairs)
             {
                 if (!pair.Source || !pair.Ink) continue;
-                var s = pair.Source;
-                var o = pair.Ink;
+                var source = pair.Source;
+                var ink = pair.Ink;
                 // A shadow-only source draws no visible body, so its outline is hidden too.
-                bool shown = s.enabled && s.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
-                if (o.enabled != shown) o.enabled = shown;
-                int layer = s.gameObject.layer;
-                if (o.gameObject.layer != layer) o.gameObject.layer = layer;
-                if (pair.Mesh != s.sharedMesh)
+                bool shown = source.enabled && source.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
+                if (ink.enabled != shown) ink.enabled = shown;
+                int layer = source.gameObject.layer;
+                if (ink.gameObject.layer != layer) ink.gameObject.layer = layer;
+                if (pair.Mesh != source.sharedMesh)
                 {
-                    pair.Mesh = s.sharedMesh;
-                    o.sharedMesh = pair.Mesh;
+                    pair.Mesh = source.sharedMesh;
+                    ink.sharedMesh = pair.Mesh;
                     // The shape count is cached per mesh. The loop below assumes the outline holds
                     // the same mesh as its source, as set here.
                     pair.Shapes = pair.Mesh ? pair.Mesh.blendShapeCount : 0;
                 }
-                Bounds b = s.localBounds;
-                if (pair.Bounds != b)
+                Bounds bounds = source.localBounds;
+                if (pair.Bounds != bounds)
                 {
-                    pair.Bounds = b;
-                    o.localBounds = b;
+                    pair.Bounds = bounds;
+                    ink.localBounds = bounds;
                 }
                 // Copying blend shapes is the costly part, so it is skipped while neither renderer
                 // is seen, unless forceShapes asks for it.
-                if (!o.enabled || !forceShapes && !s.isVisible && !o.isVisible) continue;
+                if (!ink.enabled || !forceShapes && !source.isVisible && !ink.isVisible) continue;
                 for (int i = 0; i < pair.Shapes; i++)
                 {
-                    float weight = s.GetBlendShapeWeight(i);
+                    float weight = source.GetBlendShapeWeight(i);
                     // Writing only changed weights avoids marking the renderer dirty every frame.
-                    if (o.GetBlendShapeWeight(i) != weight) o.SetBlendShapeWeight(i, weight);
+                    if (ink.GetBlendShapeWeight(i) != weight) ink.SetBlendShapeWeight(i, weight);
                 }
             }
         }
