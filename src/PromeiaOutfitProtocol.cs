@@ -14,9 +14,9 @@ namespace PromeiaSuit {
 		/// A mask is valid only if normalising leaves it unchanged, so stray high bits are
 		/// rejected.
 		/// </summary>
-		public static bool Valid(byte c, byte mask) { return c < Characters.Length && Normalize(c, mask) == mask; }
-		public static byte Normalize(int c, byte mask) { return (byte)(c == 0 ? mask & 1 : 0); }
-		public static bool Authorized(ulong sender, ulong owner, byte c, byte mask) { return sender == owner && Valid(c, mask); }
-		public static byte Next(int c, int control, byte state) { return c == 0 && control == 0 ? (byte)(Normalize(c, state) ^ 1) : Normalize(c, state); }
+		public static bool Valid(byte character, byte mask) { return character < Characters.Length && Normalize(character, mask) == mask; }
+		public static byte Normalize(int character, byte mask) { return (byte)(character == 0 ? mask & 1 : 0); }
+		public static bool Authorized(ulong sender, ulong owner, byte character, byte mask) { return sender == owner && Valid(character, mask); }
+		public static byte Next(int character, int control, byte state) { return character == 0 && control == 0 ? (byte)(Normalize(character, state) ^ 1) : Normalize(character, state); }
 	}
 }
