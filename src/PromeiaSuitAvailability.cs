@@ -11,12 +11,12 @@ namespace PromeiaSuit
     {
         public static void Install(Harmony harmony)
         {
-            var postfix = AccessTools.Method(typeof(StartOfRound), "Start");
-            if (postfix == null)
+            var start = AccessTools.Method(typeof(StartOfRound), "Start");
+            if (start == null)
                 throw new MissingMethodException(typeof(StartOfRound).FullName, "Start");
             // Runs before StartOfRound.Start and after More_Suits, but ahead of the suit-terminal
             // mods, so they see the added entries.
-            harmony.Patch(postfix,
+            harmony.Patch(start,
                 new HarmonyMethod(typeof(PromeiaSuitAvailability), nameof(BeforeStart))
                 {
                     priority = 200,
