@@ -21,8 +21,8 @@ public sealed class PromeiaExpressionStore
     public bool Accept(ulong sender, ulong actualOwner, PromeiaExpressionRecord value, double now)
     {
         // Rejected unless the sender is the real owner and the record names that owner, with a
-        // character index in range and an expression value of at most 6.
-        if (sender != actualOwner || value.Owner != actualOwner || value.Character >= PromeiaOutfitProtocol.Characters.Length || (byte)value.Expression > 6 || double.IsNaN(now) || double.IsInfinity(now)) return false;
+        // character index in range and an expression value of at most Dead, the last one.
+        if (sender != actualOwner || value.Owner != actualOwner || value.Character >= PromeiaOutfitProtocol.Characters.Length || value.Expression > PromeiaExpression.Dead || double.IsNaN(now) || double.IsInfinity(now)) return false;
         Entry old;
         // From the same owner, older revisions are dropped, and a repeated revision with different
         // content is treated as a conflict and refused.
