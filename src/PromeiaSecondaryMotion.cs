@@ -175,8 +175,7 @@ namespace PromeiaSuit
                 Vector3 goal = node.translationOnly ? node.bone.position : node.bone.TransformPoint(node.tip);
                 node.previous = goal;
                 node.point = goal;
-                node.previousTranslation = goal = Vector3.zero;
-                node.simulatedTranslation = goal;
+                node.simulatedTranslation = node.previousTranslation = Vector3.zero;
                 node.previousStart = node.bone.position;
                 node.contactRadii = new float[contacts.Length];
                 for (int i = 0; i < contacts.Length; i++)
@@ -463,7 +462,7 @@ namespace PromeiaSuit
         {
             Initialize();
             // LateUpdate and outside callers can both step in the same frame. Only the first call
-            // for a frame frame number has any effect.
+            // for a frame number has any effect.
             if (frame == previousFrame) return;
             previousFrame = frame;
             LastChainPoseBlend = 1f;
@@ -475,7 +474,6 @@ namespace PromeiaSuit
                 suspended = true;
                 return;
             }
-            const float tick = 1f / 60f;
             if (suspended) { ResetSimulation(); suspended = false; }
             // Zero, negative, NaN or infinite deltas advance nothing. Suspend and resume handling
             // above still runs first.
@@ -492,14 +490,14 @@ namespace PromeiaSuit
             // Fixed 60 Hz ticks keep the spring response independent of frame rate. The 1e-7 slack
             // stops float drift from leaving a full tick unrun, for example 0.016666 accumulated
             // against a tick of 0.0166667.
-            while (accumulatedTime + 1e-7f >= tick)
+            while (accumulatedTime + 1e-7f >= Tick)
             {
                 SimulateTick();
-                accumulatedTime = Mathf.Max(0f, accumulatedTime - tick);
+                accumulatedTime = Mathf.Max(0f, accumulatedTime - Tick);
             }
             // Leftover time as a fraction of a tick. Bones are shown that far between the last two
             // ticks, so motion stays smooth when the frame rate differs from 60 Hz.
-            float blend = Mathf.Clamp01(accumulatedTime / tick);
+            float blend = Mathf.Clamp01(accumulatedTime / Tick);
             foreach (Node node in nodes)
             {
                 if (!NodeActive(node) || !node.ready || !node.bone)
@@ -553,7 +551,6 @@ namespace PromeiaSuit
             // Each tick starts from effective rest, so the tip target reflects the parent's
             // current animation rather than last tick's swing.
             RestoreEffectivePose();
-            const float dt = 1f / 60f;
             float scale = Mathf.Max(0.01f, Mathf.Abs(transform.lossyScale.y));
             CacheContacts();
             foreach (Node node in nodes)
@@ -567,7 +564,7 @@ namespace PromeiaSuit
                 Vector3 tip = node.bone.TransformPoint(node.tip);
                 if (node.translationOnly)
                 {
-                    SimulateTranslation(node, start, dt, scale);
+                    SimulateTranslation(node, start, Tick, scale);
                     continue;
                 }
                 float length = Vector3.Distance(start, tip);
@@ -582,17 +579,16 @@ namespace PromeiaSuit
                 float stiffness = node.stiffness > 0f ? node.stiffness : node.category == 2 ? 145f : node.category == 3 ? 240f : node.category == 0 ? 75f : 150f;
                 float gravity = node.gravityMultiplier >= 0f ? node.gravityMultiplier : (node.category == 2 ? 0.1f : node.category == 3 ? 0.12f : node.category == 0 ? 1f : 0.4f);
                 float limit = node.maxAngle > 0f ? node.maxAngle : node.category == 2 ? 9f : node.category == 3 ? 8f : node.category == 0 ? 55f : 20f;
-                // The spring factor stiffness·dt² is clamped to 1 so the tip can never overshoot
+                // The spring factor stiffness·Tick² is clamped to 1 so the tip can never overshoot
                 // its target in a single tick. For example, 145·(1/60)² ≈ 0.04.
-                node.point += velocity + (tip - node.point) * Mathf.Clamp01(stiffness * dt * dt) + Physics.gravity * (Gravity * scale * dt * dt * gravity);
+                node.point += velocity + (tip - node.point) * Mathf.Clamp01(stiffness * Tick * Tick) + Physics.gravity * (Gravity * scale * Tick * Tick * gravity);
                 bool collided = false;
                 Vector3 collisionNormal = Vector3.zero;
                 Vector3 desired = node.point - start;
                 // If the tip lands exactly on the root, the rest direction is used instead to
                 // avoid a zero vector.
                 if (desired.sqrMagnitude < 1e-10f) desired = tip - start;
-                Vector3 boundedDirection = Vector3.RotateTowards(tip - start, desired, limit * Mathf.Deg2Rad, 0f);
-                desired = boundedDirection.normalized * length;
+                desired = Vector3.RotateTowards(tip - start, desired, limit * Mathf.Deg2Rad, 0f).normalized * length;
                 node.point = start + desired;
                 // Category 2 and collision mode 2 skip contacts entirely. Category 3 also ignores
                 // colliders whose first transform's name starts with "arm.".
@@ -623,8 +619,7 @@ namespace PromeiaSuit
                 {
                     Vector3 anchor = node.anchor.TransformDirection(AnchorDirection(node));
                     anchor = Vector3.RotateTowards(anchor.normalized * length, node.point - start, node.maxChainAngle * Mathf.Deg2Rad, 0f);
-                    Vector3 bounded = anchor.normalized * length;
-                    node.point = start + bounded;
+                    node.point = start + anchor.normalized * length;
                 }
                 Quaternion rotation = Quaternion.FromToRotation(tip - start, node.point - start);
                 // The whole swing per tick is capped at the per-bone angle limit, for example 20
