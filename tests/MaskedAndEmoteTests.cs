@@ -35,7 +35,7 @@ namespace PromeiaSuit.Tests
 
     public class MaskedAndEmoteTests
     {
-        // Job 1: a masked Promeia mimic wears the model on its stock bones, cuffed idle, free while emoting or dead.
+        // A masked Promeia mimic wears the model on its stock bones, cuffed idle, free while emoting or dead.
         [Fact]
         public void MaskedMimicWearsModel()
         {
@@ -78,7 +78,7 @@ namespace PromeiaSuit.Tests
             Assert.Null(enemy.GetComponentInChildren<PromeiaOutfitState>());
         }
 
-        // Job 2: an optional emote frees a player's and a masked body's outfit and makes the face dance; a player's controller on an enemy does not count.
+        // An optional emote frees a player's and a masked body's outfit and makes the face dance; a player's controller on an enemy does not count.
         [Fact]
         public void OptionalEmoteCountsAsEmoting()
         {
