@@ -159,7 +159,7 @@ namespace PromeiaSuit
             TrackingEnabled = Plugin.HeadTracking.Value;
             bool liveTarget = Player && TrackingEnabled && !Player.isPlayerDead && Player.isPlayerControlled;
             Initialize();
-            WorldAimFrame = Player ? new Quaternion?(Player.transform.rotation) : null;
+            WorldAimFrame = Player ? Player.transform.rotation : null;
             Vector3 desired = (WorldAimFrame ?? transform.rotation) * Vector3.forward, smoothed = desired; HasAttentionTarget =
                 liveTarget && ready && attention.Resolve(Player, transform, head.position, desired, Time.unscaledTime, out smoothed);
             AttentionDirection = smoothed;
