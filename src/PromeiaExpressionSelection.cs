@@ -45,9 +45,9 @@ public struct PromeiaExpressionWeight
 
 public static class PromeiaExpressionProfiles
 {
-    static PromeiaExpressionWeight B(string n, float w) { return new PromeiaExpressionWeight(n, w); }
-    static PromeiaExpressionWeight E(string n, float w) { return new PromeiaExpressionWeight(n, w, true); }
-    static PromeiaExpressionWeight M(string n, float w) { return new PromeiaExpressionWeight(n, w, false, true); }
+    static PromeiaExpressionWeight B(string shape, float weight) { return new PromeiaExpressionWeight(shape, weight); }
+    static PromeiaExpressionWeight E(string shape, float weight) { return new PromeiaExpressionWeight(shape, weight, true); }
+    static PromeiaExpressionWeight M(string shape, float weight) { return new PromeiaExpressionWeight(shape, weight, false, true); }
     /// <summary>
     /// Indexed by the byte value of PromeiaExpression, so the order must match the enum; entry 0 is
     /// empty and applies no shapes.
