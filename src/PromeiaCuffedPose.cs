@@ -61,6 +61,6 @@ public sealed class PromeiaCuffedPose : MonoBehaviour
         // Set even if every arm was skipped, so the next Prepare restores whatever was saved.
         applied = true;
     }
-    static void Aim(Transform a,Transform b,Vector3 direction){Vector3 current=b.position-a.position;if(current.sqrMagnitude>1e-10f&&direction.sqrMagnitude>1e-10f)a.rotation=Quaternion.FromToRotation(current,direction)*a.rotation;}
+    internal static void Aim(Transform a,Transform b,Vector3 direction){Vector3 current=b.position-a.position;if(current.sqrMagnitude>1e-10f&&direction.sqrMagnitude>1e-10f)a.rotation=Quaternion.FromToRotation(current,direction)*a.rotation;}
     void OnDisable() { Prepare(); blend = 0f; }
 }

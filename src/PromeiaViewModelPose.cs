@@ -87,8 +87,8 @@ public sealed class PromeiaViewModelPose : MonoBehaviour
         Place();
         foreach (var arm in arms)
         {
-            Aim(arm.Upper, arm.Lower, arm.StockLower.position - arm.StockUpper.position);
-            Aim(arm.Lower, arm.Hand, arm.StockHand.position - arm.StockLower.position);
+            PromeiaCuffedPose.Aim(arm.Upper, arm.Lower, arm.StockLower.position - arm.StockUpper.position);
+            PromeiaCuffedPose.Aim(arm.Lower, arm.Hand, arm.StockHand.position - arm.StockLower.position);
             // The stock hand's turn since binding, measured in its forearm's frame, is carried
             // over to world space and applied on top of the view hand's rest pose.
             var change = Quaternion.Inverse(arm.StockLower.rotation) * arm.StockHand.rotation * Quaternion.Inverse(arm.StockHandRest);
@@ -116,13 +116,5 @@ public sealed class PromeiaViewModelPose : MonoBehaviour
         var stockMiddle = (arms[0].StockUpper.position + arms[1].StockUpper.position) * .5f;
         var middle = (arms[0].Upper.position + arms[1].Upper.position) * .5f;
         transform.position += stockMiddle - middle;
-    }
-
-    private static void Aim(Transform joint, Transform end, Vector3 direction)
-    {
-        var current = end.position - joint.position;
-        // Near-zero segments give no usable direction, so the joint keeps its rest rotation.
-        if (current.sqrMagnitude <= 1e-10f || direction.sqrMagnitude <= 1e-10f) return;
-        joint.rotation = Quaternion.FromToRotation(current, direction) * joint.rotation;
     }
 }
